@@ -11,7 +11,7 @@ namespace ZaldeTix {
     // while the monitor watchdog and the Bluetooth and network watchers run beside it.
     internal static class FpsAgent {
         // Read by the monitor watchdog; nothing in the agent sets it.
-        public static volatile bool LhmPaused;
+        public static bool LhmPaused;
 
         static readonly object LogGate = new object();
 

@@ -5,6 +5,7 @@
  * into the consumer's callback, until the session is stopped. */
 #include <arpa/inet.h>
 #include <pthread.h>
+#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -38,6 +39,9 @@ typedef struct { uint16_t Size, HeaderType, Flags, EventProperty; uint32_t Threa
                  GUID ProviderId; EVENT_DESCRIPTOR EventDescriptor; uint64_t ProcessorTime; GUID ActivityId; } EVENT_HEADER;
 struct EVENT_RECORD { EVENT_HEADER EventHeader; uint32_t BufferContext; uint16_t ExtendedDataCount, UserDataLength;
                       void *ExtendedData, *UserData, *UserContext; };
+_Static_assert(sizeof(EVENT_TRACE_LOGFILEW) == 448, "the agent logs 448 bytes for its EVENT_TRACE_LOGFILEW");
+_Static_assert(offsetof(EVENT_RECORD, EventHeader.EventDescriptor.Id) == 40 && offsetof(EVENT_RECORD, UserDataLength) == 86 &&
+               offsetof(EVENT_RECORD, UserData) == 96, "EVENT_RECORD as the agent reads it");
 
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
