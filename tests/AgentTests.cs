@@ -180,7 +180,9 @@ namespace ZaldeTix.Tests
             Assert.False(MonitorAnswers());
             Process agent = Start("ZaldeTix.exe", "--fps --out " + Out("spd.json"));
             Assert.True(Until(() => Read(Out("agent.log")).Contains("LibreHardwareMonitor lost LibreHardwareMonitor (not running)"), 45), Read(Out("agent.log")));
-            Assert.True(Until(MonitorAnswers, 30), "the watchdog started no monitor" + Output(agent) + Read(Out("agent.log")) + Read(Path.Combine(NeoMonitor, "lhm_errors.log")));
+            // Under Mono a monitor's window now and then fails to open the display (see Monitor.cs);
+            // the watchdog then starts it again a minute later.
+            Assert.True(Until(MonitorAnswers, 80), "the watchdog started no monitor" + Output(agent) + Read(Out("agent.log")) + Read(Path.Combine(NeoMonitor, "lhm_errors.log")));
             StopAll();
             File.Delete(Out("agent.log"));
 
