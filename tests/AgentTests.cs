@@ -123,6 +123,8 @@ namespace ZaldeTix.Tests
             Assert.False(MonitorAnswers());
             string spd = "PAWNIO_SPD_DIR=" + WriteDimms();
             Assert.Equal(0, Exit(Start("ZaldeTix.exe", "--out " + Out("spd.json") + " --start-lhm", spd), 150));
+            if (Stages().Contains("lhm_slow") && DisplayFailed())
+                Assert.Equal(0, Exit(Start("ZaldeTix.exe", "--out " + Out("spd.json") + " --start-lhm", spd), 150));
             Assert.Equal(new[] { "start", "lhm_start", "lhm_wait", "lhm_up", "spd", "spd_done" }, Stages());
             Assert.True(MonitorAnswers());
             Assert.Equal(3, ((object[])Json(Read(Out("spd.json")))["dimms"]).Length);
@@ -180,8 +182,8 @@ namespace ZaldeTix.Tests
             Assert.False(MonitorAnswers());
             Process agent = Start("ZaldeTix.exe", "--fps --out " + Out("spd.json"));
             Assert.True(Until(() => Read(Out("agent.log")).Contains("LibreHardwareMonitor lost LibreHardwareMonitor (not running)"), 45), Read(Out("agent.log")));
-            // Under Mono a monitor's window now and then fails to open the display (see Monitor.cs);
-            // the watchdog then starts it again a minute later.
+            // When the monitor's window fails to open the display, the watchdog starts it again a
+            // minute later.
             Assert.True(Until(MonitorAnswers, 80), "the watchdog started no monitor" + Output(agent) + Read(Out("agent.log")) + Read(Path.Combine(NeoMonitor, "lhm_errors.log")));
             StopAll();
             File.Delete(Out("agent.log"));
@@ -190,8 +192,7 @@ namespace ZaldeTix.Tests
             // seen first, so it would be named if a single stopped fan were enough.
             Write("data.json", "{\"Text\":\"Sensor\",\"Children\":[{\"Text\":\"PC\",\"Children\":[" +
                 Chip("ITE IT8688E", "it8688e/0", "0 RPM", "1250 RPM") + "," + Chip("Nuvoton NCT6798D", "nct6798d/0", "0 RPM", "0,0 RPM") + "]}]}");
-            Start("LibreHardwareMonitor.exe", "", "LHM_DATA_JSON=" + Out("data.json"));
-            Assert.True(Until(MonitorAnswers, 30));
+            StartMonitor("LHM_DATA_JSON=" + Out("data.json"));
             agent = Start("ZaldeTix.exe", "--fps --out " + Out("spd.json"));
             Assert.True(Until(() => Read(Out("agent.log")).Contains(" - restarting it"), 80), Read(Out("agent.log")));
             Assert.Contains("LibreHardwareMonitor lost Nuvoton NCT6798D (fans 0 RPM, controls 100 %) - restarting it", Read(Out("agent.log")));

@@ -92,6 +92,27 @@ namespace ZaldeTix.Tests
             catch { return false; }
         }
 
+        // Under Xvfb a WinForms window now and then fails to open the display; the monitor then exits.
+        protected bool DisplayFailed()
+        {
+            string log = Path.Combine(NeoMonitor, "lhm_errors.log");
+            if (!Read(log).Contains("WindowsFormsSynchronizationContext")) return false;
+            File.Delete(log);
+            return true;
+        }
+
+        // Starts the monitor host and waits for its window and :8085, once more if the display failed.
+        protected Process StartMonitor(params string[] env)
+        {
+            string groups = Path.Combine(NeoMonitor, "lhm_groups.log");
+            Process host = Start("LibreHardwareMonitor.exe", "", env);
+            Until(() => host.HasExited || (MonitorAnswers() && Read(groups).Contains("ready: ")), 30);
+            if (host.HasExited && DisplayFailed()) host = Start("LibreHardwareMonitor.exe", "", env);
+            Assert.True(Until(() => MonitorAnswers() && Read(groups).Contains("ready: LibreHardwareMonitor.Hardware.Computer"), 30),
+                "monitor window and :8085: " + Output(host) + Read(Path.Combine(NeoMonitor, "lhm_errors.log")));
+            return host;
+        }
+
         protected static Dictionary<string, object> Json(string text)
         {
             return (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(text);

@@ -6,14 +6,6 @@ namespace ZaldeTix.Tests
 {
     public class MonitorHostTests : Copy
     {
-        private Process StartMonitor()
-        {
-            Process host = Start("LibreHardwareMonitor.exe", "");
-            Assert.True(Until(() => MonitorAnswers() && Read(Path.Combine(NeoMonitor, "lhm_groups.log")).Contains("ready: LibreHardwareMonitor.Hardware.Computer"), 30),
-                "monitor window and :8085: " + Output(host));
-            return host;
-        }
-
         [Fact]
         public void StartsTheMonitorWindowAndExits2WithoutTheCore()
         {

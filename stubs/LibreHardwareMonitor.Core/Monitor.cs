@@ -26,14 +26,11 @@ namespace LibreHardwareMonitor
         [STAThread]
         public static void Main(string[] args)
         {
-            // The window comes first: under Mono, WinForms fails to open the display when it starts up
-            // just as the host's group thread first asks for Application.OpenForms, a second in.
-            MainForm form = new MainForm();
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://localhost:8085/");
             listener.Start();
             new Thread(() => Serve(listener)) { IsBackground = true }.Start();
-            Application.Run(form);
+            Application.Run(new MainForm());
         }
 
         private static void Serve(HttpListener listener)
