@@ -104,11 +104,11 @@ namespace ZaldeTix.Tests
         // Starts the monitor host and waits for its window and :8085, once more if the display failed.
         protected Process StartMonitor(params string[] env)
         {
-            string groups = Path.Combine(NeoMonitor, "lhm_groups.log");
+            Func<bool> up = () => MonitorAnswers() && Read(Path.Combine(NeoMonitor, "lhm_groups.log")).Contains("ready: LibreHardwareMonitor.Hardware.Computer");
             Process host = Start("LibreHardwareMonitor.exe", "", env);
-            Until(() => host.HasExited || (MonitorAnswers() && Read(groups).Contains("ready: ")), 30);
+            Until(() => host.HasExited || up(), 30);
             if (host.HasExited && DisplayFailed()) host = Start("LibreHardwareMonitor.exe", "", env);
-            Assert.True(Until(() => MonitorAnswers() && Read(groups).Contains("ready: LibreHardwareMonitor.Hardware.Computer"), 30),
+            Assert.True(Until(up, 30),
                 "monitor window and :8085: " + Output(host) + Read(Path.Combine(NeoMonitor, "lhm_errors.log")));
             return host;
         }

@@ -42,10 +42,9 @@ namespace ZaldeTix {
                 try {
                     p = StartPresentMon(pm, here);
                     LogPublic(here, fpsPath, "PresentMon started, pid " + p.Id.ToString(CultureInfo.InvariantCulture));
-                    Process running = p;
                     // The reader adds to the current second; this thread swaps it out once a
                     // second and writes it, so a second with no presents writes no processes.
-                    Thread reader = new Thread(() => Read(running, current, gate)) { IsBackground = true };
+                    Thread reader = new Thread(() => Read(p, current, gate)) { IsBackground = true };
                     reader.Start();
                     while (reader.IsAlive) {
                         Thread.Sleep(1000);

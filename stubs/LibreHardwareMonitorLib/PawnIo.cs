@@ -37,7 +37,6 @@ namespace LibreHardwareMonitor.PawnIo
             int slot = (int)inBuffer[0] - 0x50;
             string file = slot >= 0 && slot < 8 ? Path.Combine(Environment.GetEnvironmentVariable("PAWNIO_SPD_DIR"), "dimm" + slot + ".bin") : null;
             if (file == null || !File.Exists(file)) return unchecked((int)0x80070002);
-            byte[] spd = File.ReadAllBytes(file);
             int command = (int)inBuffer[2];
             if (inBuffer[1] != I2C_SMBUS_READ)
             {
@@ -51,6 +50,7 @@ namespace LibreHardwareMonitor.PawnIo
             if ((command & 0x80) != 0)
             {
                 int at = pages[slot] * 128 + (command & 0x7F);
+                byte[] spd = File.ReadAllBytes(file);
                 value = at < spd.Length ? spd[at] : 0xFF;
             }
             outBuffer[0] = value;
