@@ -124,8 +124,9 @@ internal static class LhmHost
                 }
 
                 string wanted = "";
-                try { if (File.Exists(path)) wanted = File.ReadAllText(path).Trim().ToLowerInvariant(); } catch { }
-                // Acts only when the file's text changes; a missing or empty file reads as "",
+                try { if (File.Exists(path)) wanted = File.ReadAllText(path).Trim().ToLowerInvariant(); } catch { continue; }
+                // Acts only when the file's text changes; a file that cannot be read is left for the
+                // next tick, and a missing or empty file reads as "",
                 // which matches the starting value, so nothing is touched until names appear.
                 if (wanted == last) continue;
 

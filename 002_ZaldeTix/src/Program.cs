@@ -161,9 +161,10 @@ namespace ZaldeTix {
         private static bool LhmRunsHere(string here) {
             foreach (Process p in Process.GetProcessesByName("LibreHardwareMonitor")) {
                 try {
-                    // The match is by folder prefix. A process whose module cannot be read counts
-                    // as this copy's, so a second monitor is never started on doubt.
-                    if (p.MainModule.FileName.StartsWith(here, StringComparison.OrdinalIgnoreCase)) return true;
+                    // The match is by this copy's folder, separator included, so a sibling folder
+                    // whose name begins with this one's does not match. A process whose module cannot
+                    // be read counts as this copy's, so a second monitor is never started on doubt.
+                    if (p.MainModule.FileName.StartsWith(here.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true;
                 } catch { return true; }
             }
             return false;
@@ -437,7 +438,7 @@ namespace ZaldeTix {
             [DllImport("advapi32.dll")]
             static extern int EnableTraceEx2(ulong handle, ref Guid provider, uint code, byte level,
                 ulong any, ulong all, uint timeout, IntPtr p);
-            [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+            [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
             static extern ulong OpenTraceW(ref EVENT_TRACE_LOGFILEW logfile);
             [DllImport("advapi32.dll")]
             static extern int ProcessTrace(ulong[] handles, uint count, IntPtr start, IntPtr end);
@@ -552,12 +553,14 @@ namespace ZaldeTix {
                         // StartTraceW then fails with 183. Stopping it first lets the start
                         // succeed.
                         ControlTraceW(0, session, props, EVENT_TRACE_CONTROL_STOP); // recover an orphan I may own
+                        Marshal.FreeHGlobal(props);
                         // ControlTraceW and StartTraceW write back into the properties buffer, so
                         // each call gets a freshly built one.
                         props = Props(session);
                         int rc = StartTraceW(out handle, session, props);
                         if (rc == ERROR_ALREADY_EXISTS) { // still there: stop it and try once more
                             ControlTraceW(0, session, props, EVENT_TRACE_CONTROL_STOP);
+                            Marshal.FreeHGlobal(props);
                             props = Props(session);
                             rc = StartTraceW(out handle, session, props);
                         }
@@ -575,11 +578,12 @@ namespace ZaldeTix {
                             EventCallback = Marshal.GetFunctionPointerForDelegate(Keep)
                         };
                         trace = OpenTraceW(ref log);
+                        int openError = Marshal.GetLastWin32Error();
                         if (streak == 0) FpsAgent.LogPublic(here, outPath, "net watcher: session up, logfile struct " +
                             Marshal.SizeOf(typeof(EVENT_TRACE_LOGFILEW)) + " bytes, trace handle " + trace.ToString("x", CultureInfo.InvariantCulture));
                         // OpenTraceW signals failure with an all-ones handle. The finally block
                         // uses the same value to mean "nothing to close".
-                        if (trace == ulong.MaxValue) throw new Exception("OpenTrace " + Marshal.GetLastWin32Error()
+                        if (trace == ulong.MaxValue) throw new Exception("OpenTrace " + openError
                             + " (logfile struct " + Marshal.SizeOf(typeof(EVENT_TRACE_LOGFILEW)) + " bytes)");
 
                         DateTime stopAt = seconds == 0 ? DateTime.MaxValue : started.AddSeconds(seconds);
@@ -589,7 +593,9 @@ namespace ZaldeTix {
                         if (seconds > 0) new Thread(() => {
                             // Stopping the session ends ProcessTrace below.
                             Thread.Sleep(seconds * 1000);
-                            ControlTraceW(0, session, Props(session), EVENT_TRACE_CONTROL_STOP);
+                            IntPtr stop = Props(session);
+                            ControlTraceW(0, session, stop, EVENT_TRACE_CONTROL_STOP);
+                            Marshal.FreeHGlobal(stop);
                         }) { IsBackground = true }.Start();
                         rc = ProcessTrace(new ulong[] { trace }, 1, IntPtr.Zero, IntPtr.Zero); // blocks until stopped
                         if (seconds > 0) return;
@@ -601,7 +607,10 @@ namespace ZaldeTix {
                         // Every exit path closes the trace handle and stops the session, so the
                         // next loop pass starts from a clean name.
                         if (trace != ulong.MaxValue) { try { CloseTrace(trace); } catch { } }
-                        try { ControlTraceW(0, session, Props(session), EVENT_TRACE_CONTROL_STOP); } catch { }
+                        Marshal.FreeHGlobal(props);
+                        props = Props(session);
+                        try { ControlTraceW(0, session, props, EVENT_TRACE_CONTROL_STOP); } catch { }
+                        Marshal.FreeHGlobal(props);
                     }
                     // ++streak > 6 means the first six ends wait 15 s each, and every end from the
                     // seventh on waits 300 s. A normal end of ProcessTrace also counts.
@@ -840,7 +849,7 @@ namespace ZaldeTix {
                 foreach (Process p in Process.GetProcessesByName("LibreHardwareMonitor")) {
                     try {
                         // Only this copy's monitor is killed, and a failing kill is ignored.
-                        if (p.MainModule.FileName.StartsWith(here, StringComparison.OrdinalIgnoreCase)) {
+                        if (p.MainModule.FileName.StartsWith(here.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
                             p.Kill();
                             p.WaitForExit(5000);
                         }
