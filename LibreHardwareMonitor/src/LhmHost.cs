@@ -43,7 +43,7 @@ internal static class LhmHost
         catch { }
     }
 
-    private static void GLog(string text)
+    private static void GroupsLog(string text)
     {
         try
         {
@@ -120,7 +120,7 @@ internal static class LhmHost
                     }
                     // Waits an extra five seconds before looking again.
                     if (comp == null) { Thread.Sleep(5000); continue; }
-                    GLog("ready: " + comp.GetType().FullName);
+                    GroupsLog("ready: " + comp.GetType().FullName);
                 }
 
                 string wanted = "";
@@ -154,14 +154,14 @@ internal static class LhmHost
                         if (now != want) p.SetValue(comp, want, null);
                     }
                 });
-                GLog("groups off: " + (wanted.Length > 0 ? wanted : "none"));
+                GroupsLog("groups off: " + (wanted.Length > 0 ? wanted : "none"));
                 // Set only after the flags were applied, so a failed pass retries the same text on
                 // a later tick.
                 last = wanted;
             }
             catch (Exception e)
             {
-                GLog("error: " + e.Message);
+                GroupsLog("error: " + e.Message);
                 Thread.Sleep(5000);
             }
         }

@@ -17,7 +17,7 @@ namespace ZaldeTix {
 
         // Appends to agent.log beside outPath, else to the first place of Program.Targets that
         // takes it.
-        public static void LogPublic(string here, string outPath, string text) {
+        public static void Log(string here, string outPath, string text) {
             string beside = outPath != null ? Path.Combine(Path.GetDirectoryName(outPath), "agent.log") : null;
             string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture) + " " + text + Environment.NewLine;
             lock (LogGate) {
@@ -41,7 +41,7 @@ namespace ZaldeTix {
                 Process p = null;
                 try {
                     p = StartPresentMon(pm, here);
-                    LogPublic(here, fpsPath, "PresentMon started, pid " + p.Id.ToString(CultureInfo.InvariantCulture));
+                    Log(here, fpsPath, "PresentMon started, pid " + p.Id.ToString(CultureInfo.InvariantCulture));
                     // The reader adds to the current second; this thread swaps it out once a
                     // second and writes it, so a second with no presents writes no processes.
                     Thread reader = new Thread(() => Read(p, current, gate)) { IsBackground = true };
@@ -53,9 +53,9 @@ namespace ZaldeTix {
                         WriteFps(here, fpsPath, second);
                     }
                     p.WaitForExit(5000);
-                    LogPublic(here, fpsPath, "PresentMon ended (" + (p.HasExited ? p.ExitCode.ToString(CultureInfo.InvariantCulture) : "?") + ") - restarting in 15 s");
+                    Log(here, fpsPath, "PresentMon ended (" + (p.HasExited ? p.ExitCode.ToString(CultureInfo.InvariantCulture) : "?") + ") - restarting in 15 s");
                 } catch (Exception ex) {
-                    LogPublic(here, fpsPath, "PresentMon not started: " + ex.Message + " - retrying in 15 s");
+                    Log(here, fpsPath, "PresentMon not started: " + ex.Message + " - retrying in 15 s");
                 } finally {
                     if (p != null) { try { if (!p.HasExited) p.Kill(); } catch { } p.Dispose(); }
                 }
@@ -132,7 +132,7 @@ namespace ZaldeTix {
             int n = 0;
             foreach (KeyValuePair<int, Agg> kv in second) {
                 if (n++ > 0) sb.Append(',');
-                sb.Append("{\"pid\":").Append(kv.Key).Append(",\"name\":").Append(Program.Q(kv.Value.Name))
+                sb.Append("{\"pid\":").Append(kv.Key).Append(",\"name\":").Append(Program.Quote(kv.Value.Name))
                   .Append(",\"frames\":").Append(kv.Value.Frames).Append(",\"fps\":").Append(Fps(kv.Value)).Append('}');
             }
             sb.Append("]}");

@@ -49,7 +49,7 @@ namespace ZaldeTix {
             // directory, so the file then lands in the working directory.
             stagePath = Path.Combine(outPath != null ? Path.GetDirectoryName(outPath) :
                 here, "agent_stage.json");
-            stageLog = outPath; stageHere = here;
+            stageOutPath = outPath; stageHere = here;
             bool singleOwner = true;
             Mutex own = null;
             if (fps) {
@@ -72,7 +72,7 @@ namespace ZaldeTix {
                 for (int t = 0; t < 15 && !LhmAnswers() && LhmRunsHere(here); t++)
                     Thread.Sleep(2000);
                 if (startLhm && !LhmAnswers() && !LhmRunsHere(here)) rc = StartLhm(here);
-                FpsAgent.LogPublic(here, outPath, "another agent of this copy is running - this one leaves");
+                FpsAgent.Log(here, outPath, "another agent of this copy is running - this one leaves");
                 return rc;
             }
             Stage("start");
@@ -99,7 +99,7 @@ namespace ZaldeTix {
             catch (Exception ex) { failure = ex.GetType().Name + ": " + ex.Message; }
             Stage("spd_done", failure ?? "");
             string json = "{\"read_at\":\"" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\",\"dimms\":[" + sb + "]" +
-                          (failure != null ? ",\"error\":" + Q(failure) : "") + "}";
+                          (failure != null ? ",\"error\":" + Quote(failure) : "") + "}";
             foreach (string target in Targets(outPath, here)) {
                 try {
                     File.WriteAllText(target, json, new UTF8Encoding(false));
@@ -138,21 +138,21 @@ namespace ZaldeTix {
         private static readonly Stopwatch stageClock = Stopwatch.StartNew();
         private static readonly DateTime stageStarted = DateTime.Now;
         private static readonly StringBuilder stageSteps = new StringBuilder();
-        private static string stagePath, stageLog, stageHere;
+        private static string stagePath, stageOutPath, stageHere;
         private static void Stage(string stage, string note = "") {
             long ms = stageClock.ElapsedMilliseconds;
             if (stageSteps.Length > 0) stageSteps.Append(',');
-            stageSteps.Append("{\"stage\":" + Q(stage) + ",\"ms\":" + ms.ToString(CultureInfo.InvariantCulture) + "}");
-            string json = "{\"stage\":" + Q(stage) + ",\"note\":" + Q(note ?? "") +
-                          ",\"at\":" + Q(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")) +
-                          ",\"started\":" + Q(stageStarted.ToString("yyyy-MM-dd HH:mm:ss.fff")) +
+            stageSteps.Append("{\"stage\":" + Quote(stage) + ",\"ms\":" + ms.ToString(CultureInfo.InvariantCulture) + "}");
+            string json = "{\"stage\":" + Quote(stage) + ",\"note\":" + Quote(note ?? "") +
+                          ",\"at\":" + Quote(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff")) +
+                          ",\"started\":" + Quote(stageStarted.ToString("yyyy-MM-dd HH:mm:ss.fff")) +
                           ",\"pid\":" + Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture) +
                           ",\"steps\":[" + stageSteps + "]}";
             if (stagePath != null) {
                 try { File.WriteAllText(stagePath, json, new UTF8Encoding(false)); } catch { }
             }
             if (stageHere != null)
-                FpsAgent.LogPublic(stageHere, stageLog, "stage " + stage + " at " + ms.ToString(CultureInfo.InvariantCulture) +
+                FpsAgent.Log(stageHere, stageOutPath, "stage " + stage + " at " + ms.ToString(CultureInfo.InvariantCulture) +
                                    " ms" + (string.IsNullOrEmpty(note) ? "" : " (" + note + ")"));
         }
 
@@ -253,7 +253,7 @@ namespace ZaldeTix {
                     string modMfr = "\"dram_mfr\":[" + s[552] + "," + s[553] + "],\"module_mfr\":[" + s[512] + "," + s[513] + "],\"density\":" + s[4];
                     if (n++ > 0) sb.Append(',');
                     sb.Append("{\"slot\":").Append(a - 0x50).Append(",\"address\":").Append(a)
-                      .Append(",\"part\":").Append(Q(modulePart)).Append(",").Append(modMfr)
+                      .Append(",\"part\":").Append(Quote(modulePart)).Append(",").Append(modMfr)
                       .Append(",\"base_crc_ok\":").Append(crcOk ? "true" : "false")
                       .Append(",\"xmp\":[").Append(Xmp(s)).Append("],\"expo\":[").Append(Expo(s)).Append("]}");
                 }
@@ -276,7 +276,7 @@ namespace ZaldeTix {
                 // that fails is left out, so every emitted entry has crc_ok true.
                 bool pcrc = Crc16(s, at, 62) == U16(s, at + 64 - 2);
                 if (!pcrc) continue;
-                profiles.Add("{\"n\":" + (k + 1) + ",\"name\":" + Q(name) + ",\"enabled\":" + ((((enabled >> k) & 1) == 1) ? "true" : "false") +
+                profiles.Add("{\"n\":" + (k + 1) + ",\"name\":" + Quote(name) + ",\"enabled\":" + ((((enabled >> k) & 1) == 1) ? "true" : "false") +
                              ",\"crc_ok\":" + (pcrc ? "true" : "false") + ",\"vdd\":" + s[at + 1] + ",\"vddq\":" + s[at + 2] +
                              ",\"vpp\":" + s[at + 0] + Fields(s, at, XMP_FIELDS) + "}");
             }
@@ -331,7 +331,7 @@ namespace ZaldeTix {
             }
             return crc;
         }
-        internal static string Q(string v) {
+        internal static string Quote(string v) {
             StringBuilder sb = new StringBuilder("\"");
             string t = v ?? "";
             for (int i = 0; i < t.Length; i++) {
@@ -377,7 +377,7 @@ namespace ZaldeTix {
                     };
                     w.Start();
                 } catch (Exception ex) {
-                    FpsAgent.LogPublic(here, outPath, "BLE watcher not started (no Bluetooth?): " + ex.Message);
+                    FpsAgent.Log(here, outPath, "BLE watcher not started (no Bluetooth?): " + ex.Message);
                     return;
                 }
                 DateTime started = DateTime.Now;
@@ -579,7 +579,7 @@ namespace ZaldeTix {
                         };
                         trace = OpenTraceW(ref log);
                         int openError = Marshal.GetLastWin32Error();
-                        if (streak == 0) FpsAgent.LogPublic(here, outPath, "net watcher: session up, logfile struct " +
+                        if (streak == 0) FpsAgent.Log(here, outPath, "net watcher: session up, logfile struct " +
                             Marshal.SizeOf(typeof(EVENT_TRACE_LOGFILEW)) + " bytes, trace handle " + trace.ToString("x", CultureInfo.InvariantCulture));
                         // OpenTraceW signals failure with an all-ones handle. The finally block
                         // uses the same value to mean "nothing to close".
@@ -599,9 +599,9 @@ namespace ZaldeTix {
                         }) { IsBackground = true }.Start();
                         rc = ProcessTrace(new ulong[] { trace }, 1, IntPtr.Zero, IntPtr.Zero); // blocks until stopped
                         if (seconds > 0) return;
-                        FpsAgent.LogPublic(here, outPath, "net: ProcessTrace ended (" + rc + ") - restarting");
+                        FpsAgent.Log(here, outPath, "net: ProcessTrace ended (" + rc + ") - restarting");
                     } catch (Exception ex) {
-                        FpsAgent.LogPublic(here, outPath, "net watcher: " + ex.Message);
+                        FpsAgent.Log(here, outPath, "net watcher: " + ex.Message);
                         if (seconds > 0) return;
                     } finally {
                         // Every exit path closes the trace handle and stops the session, so the
@@ -726,7 +726,7 @@ namespace ZaldeTix {
                         // stays.
                         foreach (KeyValuePair<string, long> p in r.Value.Peers) if (p.Value > bestB) { bestB = p.Value; peer = p.Key; }
                         if (n > 1) sb.Append(',');
-                        sb.Append("{\"pid\":").Append(r.Key).Append(",\"name\":").Append(Q(NameOf(r.Key))).Append(",\"up\":").Append(r.Value.Up).Append(",\"down\":").Append(r.Value.Down).Append(",\"peer\":").Append(Q(peer)).Append(",\"peer_bytes\":").Append(bestB < 0 ? 0 : bestB).Append('}');
+                        sb.Append("{\"pid\":").Append(r.Key).Append(",\"name\":").Append(Quote(NameOf(r.Key))).Append(",\"up\":").Append(r.Value.Up).Append(",\"down\":").Append(r.Value.Down).Append(",\"peer\":").Append(Quote(peer)).Append(",\"peer_bytes\":").Append(bestB < 0 ? 0 : bestB).Append('}');
                     }
                     sb.Append("]}");
                     foreach (string path in Targets(target, here, "net.json")) {
@@ -771,10 +771,10 @@ namespace ZaldeTix {
                             (strikes >= 2 && (DateTime.Now - lastRestart).TotalMinutes >= 10)) {
                             lastRestart = DateTime.Now;
                             strikes = 0;
-                            FpsAgent.LogPublic(here, outPath, "LibreHardwareMonitor lost " + lost + " (fans 0 RPM, controls 100 %) - restarting it");
+                            FpsAgent.Log(here, outPath, "LibreHardwareMonitor lost " + lost + " (fans 0 RPM, controls 100 %) - restarting it");
                             Restart(here);
                         }
-                    } catch (Exception ex) { FpsAgent.LogPublic(here, outPath, "lhm watch: " + ex.Message); }
+                    } catch (Exception ex) { FpsAgent.Log(here, outPath, "lhm watch: " + ex.Message); }
                 }
             }
 
