@@ -32,7 +32,6 @@ namespace ZaldeTix
 			// Any failure returns null, the same as an unsupported bus.
 			try
 			{
-				Assembly lhmAsm = typeof(Computer).Assembly;
 				// Found by reflection whether public or not; if it is absent, the method returns
 				// null.
 				MethodInfo load = typeof(PawnIo).GetMethod("LoadModuleFromResource",
@@ -40,7 +39,7 @@ namespace ZaldeTix
 				if (load == null) return null;
 				// The module is read from the monitor library's resources, reached through
 				// Computer's assembly.
-				PawnIo p = (PawnIo)load.Invoke(null, new object[] { lhmAsm, "LibreHardwareMonitor.Resources.PawnIo." + file });
+				PawnIo p = (PawnIo)load.Invoke(null, new object[] { typeof(Computer).Assembly, "LibreHardwareMonitor.Resources.PawnIo." + file });
 				return p != null && p.IsLoaded ? new Module(p) : null;
 			}
 			catch { return null; }

@@ -271,10 +271,10 @@ namespace ZaldeTix {
                 int at = XMP_BASE + XMP_HEADER + k * XMP_PROFILE;
                 // A profile whose tck (offset 5) is zero counts as empty and is skipped.
                 if (U16(s, at + 5) == 0) continue;
-                string name = Ascii(s, 640 + 14 + k * XMP_NAME_LEN, XMP_NAME_LEN);
+                string name = Ascii(s, XMP_BASE + XMP_NAME_AT + k * XMP_NAME_LEN, XMP_NAME_LEN);
                 // The profile CRC covers its first 62 bytes and is stored at offset 62. A profile
                 // that fails is left out, so every emitted entry has crc_ok true.
-                bool pcrc = Crc16(s, at, 62) == U16(s, at + 64 - 2);
+                bool pcrc = Crc16(s, at, XMP_PROFILE - 2) == U16(s, at + XMP_PROFILE - 2);
                 if (!pcrc) continue;
                 profiles.Add("{\"n\":" + (k + 1) + ",\"name\":" + Quote(name) + ",\"enabled\":" + ((((enabled >> k) & 1) == 1) ? "true" : "false") +
                              ",\"crc_ok\":" + (pcrc ? "true" : "false") + ",\"vdd\":" + s[at + 1] + ",\"vddq\":" + s[at + 2] +
@@ -288,7 +288,7 @@ namespace ZaldeTix {
             int enabled = s[EXPO_BASE + 5];
             // One CRC over bytes 832..957, stored at 958..959, guards the whole 128-byte block. A
             // failure drops every profile of it.
-            bool crcBlock = Crc16(s, EXPO_BASE, 128 - 2) == U16(s, EXPO_BASE + 128 - 2);
+            bool crcBlock = Crc16(s, EXPO_BASE, EXPO_BLOCK - 2) == U16(s, EXPO_BASE + EXPO_BLOCK - 2);
             if (!crcBlock) return "";
             List<string> profs = new List<string>();
             for (int k = 0; k < EXPO_PROFILES; k++) {
